@@ -216,6 +216,115 @@ namespace Runecarved
             zdo.Set(rule.PendingKey + slot, 0L);
         }
 
+        /// <summary>
+        /// Runs one rule for a boss on its owner, as EnemyModifierSummoner.UpdateSummoner does for
+        /// the summoner: reserved slots spawn once their indicator has shown for 2 s, occupied
+        /// slots are queried every 3 s, and a new cycle waits for the last one's summons and the
+        /// rule's interval of combat time.
+        /// </summary>
+        static void UpdateRule(Character boss, float dt, SummonRule rule)
+        {
+            var view = boss.m_nViewOverride != null ? boss.m_nViewOverride : boss.GetComponent<ZNetView>();
+            if (view == null || !view.IsValid()) return;
+            var zdo = view.GetZDO();
+            var now = ZNet.instance.GetTime().Ticks;
+            // Migration for older ZDOs: any existing or pending summons start the rule waiting.
+            if (!zdo.GetBool(rule.TimingVersionKey))
+            {
+                var occupied = false;
+                for (var slot = 0; slot < rule.Limit; slot++)
+                    occupied |= zdo.GetZDOID(rule.IdKey + slot) != ZDOID.None || zdo.GetLong(rule.PendingKey + slot) != 0L;
+                zdo.Set(rule.WaitingKey, occupied);
+                zdo.Set(rule.TimingVersionKey, true);
+            }
+
+            // While a slot is pending, no queries are sent and no new cycle starts.
+            var pending = false;
+            for (var slot = 0; slot < rule.Limit; slot++)
+            {
+                var reserved = zdo.GetLong(rule.PendingKey + slot);
+                if (reserved == 0L) continue;
+                pending = true;
+                if (EnemyModifierCombatRules.IntervalElapsed(now, reserved, 2)) SpawnPending(boss, zdo, slot, rule);
+            }
+            if (pending) return;
+
+            var status = boss.GetComponent<BossModifierSummons>();
+            if (status == null) status = boss.gameObject.AddComponent<BossModifierSummons>();
+            var queryNow = false;
+            if (rule == Guarded)
+            {
+                status.guardedQueryDelay -= dt;
+                if (queryNow = status.guardedQueryDelay <= 0f) status.guardedQueryDelay = 3f;
+            }
+            else
+            {
+                status.sentryQueryDelay -= dt;
+                if (queryNow = status.sentryQueryDelay <= 0f) status.sentryQueryDelay = 3f;
+            }
+            var activeCount = 0;
+            for (var slot = 0; slot < rule.Limit; slot++)
+            {
+                var summonId = zdo.GetZDOID(rule.IdKey + slot);
+                if (summonId == ZDOID.None) continue;
+                // A slot stays occupied until the server confirms its summon is gone.
+                activeCount++;
+                if (queryNow) ZRoutedRpc.instance.InvokeRoutedRPC(rule.QueryRpc, boss.GetZDOID(), slot, summonId);
+            }
+            if (zdo.GetBool(rule.WaitingKey))
+            {
+                if (activeCount > 0) return;
+                zdo.Set(rule.WaitingKey, false);
+            }
+            var ai = boss.GetBaseAI();
+            var target = ai != null ? ai.GetTargetCreature() : null;
+            if (ai == null || !ai.IsAlerted() || target == null || target.IsDead()) return;
+
+            var startedCombatTime = zdo.GetLong(rule.TimeKey);
+            // A zero or future start restarts the combat timer from now.
+            if (startedCombatTime == 0 || startedCombatTime > now)
+            {
+                zdo.Set(rule.TimeKey, now);
+                return;
+            }
+            if (!EnemyModifierCombatRules.IntervalElapsed(now, startedCombatTime, rule.Interval)) return;
+            // Set before summoning, so a cycle that fails waits a full interval before retrying.
+            zdo.Set(rule.TimeKey, now);
+            BeginSummon(boss, zdo, now, rule);
+        }
+
+        /// <summary>
+        /// Accepts only the current server's reply about a slot that still holds that summon on
+        /// the boss owner.
+        /// </summary>
+        static void Result(long sender, ZDOID bossId, int slot, ZDOID summonId, bool gone, SummonRule rule)
+        {
+            var server = ZNet.instance.GetServerPeer();
+            var serverUid = ZNet.instance.IsServer() ? ZNet.GetUID() : server != null ? server.m_uid : 0L;
+            if (serverUid == 0L || sender != serverUid || slot < 0 || slot >= rule.Limit || ZNetScene.instance == null) return;
+            var parent = ZNetScene.instance.FindInstance(bossId);
+            var view = parent != null ? parent.GetComponent<ZNetView>() : null;
+            if (view == null || !view.IsValid() || !view.IsOwner() || view.GetZDO().GetZDOID(rule.IdKey + slot) != summonId) return;
+            var zdo = view.GetZDO();
+            if (gone)
+            {
+                // The interval counts from the confirmation rather than from the original start.
+                if (zdo.GetBool(rule.WaitingKey))
+                {
+                    zdo.Set(rule.TimeKey, ZNet.instance.GetTime().Ticks);
+                    zdo.Set(rule.WaitingKey, false);
+                }
+                zdo.Set(rule.IdKey + slot, ZDOID.None);
+                return;
+            }
+            // The warning is logged once per boss and rule.
+            var status = parent.GetComponent<BossModifierSummons>();
+            if (status == null || (rule == Guarded ? status.warnedGuardedUnconfirmed : status.warnedSentryUnconfirmed)) return;
+            if (rule == Guarded) status.warnedGuardedUnconfirmed = true;
+            else status.warnedSentryUnconfirmed = true;
+            Jotunn.Logger.LogWarning(rule.Name + " is waiting for the server to confirm a missing summon was destroyed.");
+        }
+
         static void QueryGuarded(long sender, ZDOID bossId, int slot, ZDOID id) => Query(sender, bossId, slot, id, Guarded);
         static void QuerySentry(long sender, ZDOID bossId, int slot, ZDOID id) => Query(sender, bossId, slot, id, Sentry);
 

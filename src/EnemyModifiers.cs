@@ -153,14 +153,14 @@ namespace Runecarved
         }
 
         /// <summary>
-        /// Bosses take any group except Normal, other creatures any group except Boss. Modifiers
+        /// Bosses take any group except Enemy, other creatures any group except Boss. Modifiers
         /// needing a ranged attack also require the prefab to be in the ranged list.
         /// </summary>
         internal static bool IsCompatible(EnemyModifierDefinition modifier, GameObject prefab)
         {
             Character character = prefab.GetComponent<Character>();
             return character != null &&
-                (character.IsBoss() ? modifier.Group != EnemyModifierGroup.Normal : modifier.Group != EnemyModifierGroup.Boss) &&
+                (character.IsBoss() ? modifier.Group != EnemyModifierGroup.Enemy : modifier.Group != EnemyModifierGroup.Boss) &&
                 (!modifier.RequiresRanged || EnemyModifierRangedList.IsRanged(prefab));
         }
 

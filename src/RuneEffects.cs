@@ -121,7 +121,7 @@ namespace Runecarved
                 return null;
             }
 
-            return definition.FormatTooltipLine(value, compact: false)
+            return definition.FormatTooltipLine(value, wholeLinePurple: false)
                 + "\n<color=#ADD8E6>Usable on:</color> " + ModifierCatalog.GetCategoryDisplayName(category);
         }
 

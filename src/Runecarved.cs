@@ -43,6 +43,7 @@ namespace Runecarved
 
         private void Update()
         {
+            RuneGui.HandleHotkey();
         }
     }
 }
