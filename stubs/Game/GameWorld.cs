@@ -276,9 +276,14 @@ public static class GameWorld
         Humanoid eikthyr = Creature<Humanoid>("Eikthyr", "Eikthyr", Character.Faction.Boss, 500f, Weapon("Eikthyr_antler", Attack.AttackType.Horizontal, new HitData.DamageTypes { m_pierce = 20f }));
         eikthyr.m_boss = true;
         eikthyr.GetComponent<CapsuleCollider>().radius = 1f;
+        Creature<Character>("GoblinKing", "Yagluth", Character.Faction.Boss, 1000f).m_boss = true;
         foreach (string name in new[] { "Greydwarf", "Greydwarf_Elite", "Troll", "Draugr_Ranged", "Boar", "Eikthyr" })
             Networked.Find(p => p.name == name).GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = Items.Find(i => i.name == "Coins"), m_amountMin = 1, m_amountMax = 3 });
-        Prefab("Player", true, typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(CapsuleCollider)).GetComponent<CapsuleCollider>().center = Vector3.up;
+        GameObject player = Prefab("Player", true, typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(CapsuleCollider));
+        player.GetComponent<CapsuleCollider>().center = Vector3.up;
+        GameObject levelUp = Prefab("vfx_skillup", false);
+        Particles(levelUp, "particles");
+        player.GetComponent<Player>().m_skillLevelupEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = levelUp, m_attach = true } };
 
         // Effects the mod copies from.
         GameObject fireball = Projectile("GoblinShaman_projectile_fireball");
@@ -294,7 +299,7 @@ public static class GameWorld
         Particles(Prefab("BonePileSpawner", true), "particles");
         GameObject roots = Prefab("gdking_root_projectile", true, typeof(Projectile));
         Particles(roots, "Particle System").GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "roots" };
-        GameObject protect = Prefab("fx_shaman_protect", false);
+        GameObject protect = Prefab("fx_shaman_protect", true);
         foreach (string name in new[] { "sfx", "sfx_shield" })
         {
             GameObject sound = Child(protect, name, typeof(ZSFX), typeof(CamShaker));

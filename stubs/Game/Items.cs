@@ -22,7 +22,9 @@ public class ItemDrop : MonoBehaviour
 
     protected virtual void Awake()
     {
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null) m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
+        // The drop prefab is the prefab this object was made from, not the copy a clone's own reference points to.
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
+        if (prefab != null) m_itemData.m_dropPrefab = prefab;
         ZNetView view = GetComponent<ZNetView>();
         if (view != null && view.IsValid() && view.IsOwner() && view.GetZDO().GetLong(ZDOVars.s_spawnTime) == 0L && ZNet.instance != null)
             view.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
@@ -668,7 +670,7 @@ public class Projectile : MonoBehaviour, IProjectile
     }
 }
 
-/// <summary>Damages and applies its status effect to everything in its radius (or box) once, then fades.</summary>
+/// <summary>Damages and applies its status effect to everything in its radius (world units; the scale is its look) or box once, then fades.</summary>
 public class Aoe : MonoBehaviour, IProjectile
 {
     public BoxCollider m_useCollider;
@@ -698,7 +700,7 @@ public class Aoe : MonoBehaviour, IProjectile
         {
             bool inside = m_useCollider != null
                 ? (m_useCollider.ClosestPoint(character.transform.position) - character.transform.position).magnitude < 0.01f
-                : Vector3.Distance(character.transform.position, transform.position) <= m_radius * transform.localScale.x;
+                : Vector3.Distance(character.transform.position, transform.position) <= m_radius;
             if (inside && character != m_owner) targets.Add(character);
         }
         return targets;
