@@ -128,14 +128,12 @@ public class EnemyAbilityTests
         Assert.Equal(1, player.GetStaggerCount());
     }
 
-    // J17: frenzy raises a boss's hits and speed below 40% health, on top of fleeting; fleeting also
-    // speeds a plain Character.
+    // J17: fleeting speeds a plain Character and a Humanoid, and stacks with frenzy only below 40%
+    // health (frenzy's hits are in BossModifierTests).
     [Fact]
-    public void FrenzyRaisesBossHitsAndSpeedBelowFortyPercent()
+    public void FleetingSpeedsCreaturesAndStacksWithFrenzyBelowFortyPercent()
     {
-        Player player = TestWorld.NewPlayer();
-        Bare(player);
-        player.m_healthRegen = 0f;
+        TestWorld.NewPlayer();
         Character eikthyr = Modded("Eikthyr", new Vector3(0f, 0f, 60f), "frenzy", "fleeting");
         BepInEx.Configuration.ConfigEntry<bool> boars = Config().Bind("Enemy Modifiers - Meadows", "Boar", false);
         bool allowed = boars.Value;
@@ -150,17 +148,11 @@ public class EnemyAbilityTests
             boars.Value = allowed;
         }
         Assert.Equal(1.25f, boar.GetAttackSpeedFactorMovement(), 4);
-        float health = player.GetHealth();
 
         eikthyr.SetHealth(eikthyr.GetMaxHealth() * 0.4f);
         Assert.Equal(1.25f, eikthyr.GetAttackSpeedFactorMovement(), 4);
-        player.Damage(Hit(eikthyr, HitData.HitType.EnemyHit, new HitData.DamageTypes { m_pierce = 20f }));
-        Assert.Equal(health - 20f, player.GetHealth(), 3);
-
         eikthyr.SetHealth(eikthyr.GetMaxHealth() * 0.39f);
         Assert.Equal(1.5625f, eikthyr.GetAttackSpeedFactorMovement(), 4);
-        player.Damage(Hit(eikthyr, HitData.HitType.EnemyHit, new HitData.DamageTypes { m_pierce = 20f }));
-        Assert.Equal(health - 45f, player.GetHealth(), 3);
     }
 
     // J18: an enemy's own projectile attack, over engine time, fires four spread shots and faster.
