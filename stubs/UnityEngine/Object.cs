@@ -455,7 +455,7 @@ namespace UnityEngine
                 foreach (object item in (IList)value) list.Add(CopyValue(item, map));
                 return list;
             }
-            if (type.IsValueType || type.IsSerializable && !(value is Delegate))
+            if (type.IsValueType || type.IsDefined(typeof(SerializableAttribute), false) && !(value is Delegate))
             {
                 if (type.IsValueType && type.Namespace == "UnityEngine") return value;
                 return CloneObject(value, map);
