@@ -373,24 +373,19 @@ public class Humanoid : Character
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
-        if (item == null) return;
-        foreach (ItemDrop.ItemData slot in new[] { m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem })
-        {
-            if (slot != item) continue;
-            if (m_rightItem == item) m_rightItem = null;
-            if (m_leftItem == item) m_leftItem = null;
-            if (m_helmetItem == item) m_helmetItem = null;
-            if (m_chestItem == item) m_chestItem = null;
-            if (m_legItem == item) m_legItem = null;
-            if (m_shoulderItem == item) m_shoulderItem = null;
-            if (m_utilityItem == item) m_utilityItem = null;
-            if (m_trinketItem == item) m_trinketItem = null;
-            if (m_ammoItem == item) m_ammoItem = null;
-            item.m_equipped = false;
-            if (item.m_shared.m_equipStatusEffect != null) m_seman.RemoveStatusEffect(item.m_shared.m_equipStatusEffect.NameHash());
-            m_visEquipment?.UpdateVisuals(this);
-            return;
-        }
+        if (item == null || !new[] { m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem }.Contains(item)) return;
+        if (m_rightItem == item) m_rightItem = null;
+        if (m_leftItem == item) m_leftItem = null;
+        if (m_helmetItem == item) m_helmetItem = null;
+        if (m_chestItem == item) m_chestItem = null;
+        if (m_legItem == item) m_legItem = null;
+        if (m_shoulderItem == item) m_shoulderItem = null;
+        if (m_utilityItem == item) m_utilityItem = null;
+        if (m_trinketItem == item) m_trinketItem = null;
+        if (m_ammoItem == item) m_ammoItem = null;
+        item.m_equipped = false;
+        if (item.m_shared.m_equipStatusEffect != null) m_seman.RemoveStatusEffect(item.m_shared.m_equipStatusEffect.NameHash());
+        m_visEquipment?.UpdateVisuals(this);
     }
 
     private void Clear(ref ItemDrop.ItemData slot)

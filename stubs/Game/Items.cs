@@ -503,20 +503,24 @@ public class Attack
     public void DoMeleeAttack()
     {
         Vector3 origin = m_character.GetCenterPoint();
-        int hits = 0;
+        var obstacles = new List<(Collider Collider, IDestructible Target)>();
+        foreach (Collider collider in UnityEngine.Engine.FindAll<Collider>())
+        {
+            if (collider.enabled && collider.GetComponent<Character>() == null && collider.GetComponent<IDestructible>() is IDestructible other)
+                obstacles.Add((collider, other));
+        }
         var targets = new List<IDestructible>();
         foreach (Character target in Character.GetAllCharacters().ToArray())
         {
             Vector3 offset = target.GetCenterPoint() - origin;
             if (target == m_character || target.IsDead() || offset.magnitude > m_attackRange + target.GetRadius()) continue;
             if (!m_character.IsPlayer() && !BaseAI.IsEnemy(m_character, target)) continue;
-            IDestructible struck = Obstacle(origin, target.GetCenterPoint()) ?? target;
+            IDestructible struck = obstacles.FirstOrDefault(o => SegmentHits(origin, target.GetCenterPoint(), o.Collider.bounds)).Target ?? target;
             if (!targets.Contains(struck)) targets.Add(struck);
         }
-        foreach (Collider collider in UnityEngine.Engine.FindAll<Collider>())
+        foreach (var (collider, other) in obstacles)
         {
-            if (collider.enabled && collider.GetComponent<Character>() == null && collider.GetComponent<IDestructible>() is IDestructible other
-                && !targets.Contains(other) && (collider.ClosestPoint(origin) - origin).magnitude <= m_attackRange) targets.Add(other);
+            if (!targets.Contains(other) && (collider.ClosestPoint(origin) - origin).magnitude <= m_attackRange) targets.Add(other);
         }
         foreach (IDestructible target in targets)
         {
@@ -535,19 +539,8 @@ public class Attack
             BaseAI ai = (target as Character)?.GetBaseAI();
             if (ai != null && !ai.IsAlerted()) hit.m_damage.Modify(hit.m_backstabBonus);
             target.Damage(hit);
-            hits++;
         }
-        if (hits > 0) m_character.AddAdrenaline(m_attackAdrenaline);
-    }
-
-    private IDestructible Obstacle(Vector3 from, Vector3 to)
-    {
-        foreach (Collider collider in UnityEngine.Engine.FindAll<Collider>())
-        {
-            if (collider.enabled && collider.GetComponent<Character>() == null && collider.GetComponent<IDestructible>() is IDestructible obstacle
-                && SegmentHits(from, to, collider.bounds)) return obstacle;
-        }
-        return null;
+        if (targets.Count > 0) m_character.AddAdrenaline(m_attackAdrenaline);
     }
 
     private static bool SegmentHits(Vector3 from, Vector3 to, Bounds bounds)
