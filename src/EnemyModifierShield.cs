@@ -119,17 +119,17 @@ namespace Runecarved
                 if (lastDamage == 0 || lastDamage > now)
                 {
                     zdo.Set(LastDamageKey, now);
-                    zdo.Set(ShieldWindupKey, 0);
+                    zdo.Set(ShieldWindupKey, 0L);
                 }
                 else if (windupStart > 0)
                 {
                     // A hit after the wind-up began changes LastDamageKey away from the recorded
                     // value and cancels the cast.
                     if (lastDamage != zdo.GetLong(ShieldWindupDamageKey) || windupStart > now)
-                        zdo.Set(ShieldWindupKey, 0);
+                        zdo.Set(ShieldWindupKey, 0L);
                     else if (EnemyModifierCombatRules.IntervalElapsed(now, windupStart, WindupSeconds))
                     {
-                        zdo.Set(ShieldWindupKey, 0);
+                        zdo.Set(ShieldWindupKey, 0L);
                         // This is 20% of the caster's max health. A 500-health foe gets a
                         // 100-point shield.
                         Apply(character, character.GetMaxHealth() * 0.2f);
@@ -148,7 +148,7 @@ namespace Runecarved
             }
             else if (zdo.GetLong(ShieldWindupKey) != 0)
             {
-                zdo.Set(ShieldWindupKey, 0);
+                zdo.Set(ShieldWindupKey, 0L);
             }
 
             var ai = character.GetBaseAI();
@@ -158,7 +158,7 @@ namespace Runecarved
             if (!hasBulwark || !ai.IsAlerted() || target == null || target.IsDead())
             {
                 if (zdo.GetLong(BulwarkWindupKey) != 0)
-                    zdo.Set(BulwarkWindupKey, 0);
+                    zdo.Set(BulwarkWindupKey, 0L);
                 return;
             }
 
@@ -167,15 +167,15 @@ namespace Runecarved
             if (last == 0 || last > now)
             {
                 zdo.Set(BulwarkTimeKey, now);
-                zdo.Set(BulwarkWindupKey, 0);
+                zdo.Set(BulwarkWindupKey, 0L);
             }
             else if (windup > now)
             {
-                zdo.Set(BulwarkWindupKey, 0);
+                zdo.Set(BulwarkWindupKey, 0L);
             }
             else if (windup > 0 && EnemyModifierCombatRules.IntervalElapsed(now, windup, WindupSeconds))
             {
-                zdo.Set(BulwarkWindupKey, 0);
+                zdo.Set(BulwarkWindupKey, 0L);
                 // The 12-second cooldown restarts at the cast, so casts come at most every 15
                 // seconds (12 wait plus 3 wind-up).
                 zdo.Set(BulwarkTimeKey, now);

@@ -72,7 +72,8 @@ public readonly struct ZDOID : IEquatable<ZDOID>
 
 public class ZDO
 {
-    private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+    /// <summary>As in the game, each value type has its own table: GetLong does not see Set(name, int). Bools are ints.</summary>
+    private readonly Dictionary<(Type, int), object> m_values = new Dictionary<(Type, int), object>();
     private long m_owner;
     private Vector3 m_position;
 
@@ -102,41 +103,37 @@ public class ZDO
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, float value) => m_values[hash] = value;
-    public void Set(int hash, int value) => m_values[hash] = value;
-    public void Set(int hash, long value) => m_values[hash] = value;
-    public void Set(int hash, bool value) => m_values[hash] = value;
-    public void Set(int hash, string value) => m_values[hash] = value;
-    public void Set(int hash, Vector3 value) => m_values[hash] = value;
-    public void Set(int hash, ZDOID value) => m_values[hash] = value;
+    public void Set(int hash, float value) => m_values[(typeof(float), hash)] = value;
+    public void Set(int hash, int value) => m_values[(typeof(int), hash)] = value;
+    public void Set(int hash, long value) => m_values[(typeof(long), hash)] = value;
+    public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
+    public void Set(int hash, string value) => m_values[(typeof(string), hash)] = value;
+    public void Set(int hash, Vector3 value) => m_values[(typeof(Vector3), hash)] = value;
+    public void Set(int hash, ZDOID value) => m_values[(typeof(ZDOID), hash)] = value;
 
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public float GetFloat(int hash, float defaultValue = 0f) => m_values.TryGetValue(hash, out object v) && IsNumber(v) ? Convert.ToSingle(v) : defaultValue;
+    public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, out float v) ? v : defaultValue;
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public int GetInt(int hash, int defaultValue = 0) => m_values.TryGetValue(hash, out object v) && IsNumber(v) ? Convert.ToInt32(v) : defaultValue;
+    public int GetInt(int hash, int defaultValue = 0) => Get(hash, out int v) ? v : defaultValue;
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
-    public long GetLong(int hash, long defaultValue = 0L) => m_values.TryGetValue(hash, out object v) && IsNumber(v) ? Convert.ToInt64(v) : defaultValue;
+    public long GetLong(int hash, long defaultValue = 0L) => Get(hash, out long v) ? v : defaultValue;
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(int hash, bool defaultValue = false) => m_values.TryGetValue(hash, out object v) ? v is bool b ? b : IsNumber(v) && Convert.ToInt64(v) != 0 : defaultValue;
+    public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public string GetString(int hash, string defaultValue = "") => m_values.TryGetValue(hash, out object v) && v is string s ? s : defaultValue;
+    public string GetString(int hash, string defaultValue = "") => Get(hash, out string v) ? v : defaultValue;
     public bool GetString(string name, out string value) => GetString(name.GetStableHashCode(), out value);
-    public bool GetString(int hash, out string value)
-    {
-        value = m_values.TryGetValue(hash, out object v) && v is string s ? s : null;
-        return value != null;
-    }
+    public bool GetString(int hash, out string value) => Get(hash, out value);
     public bool GetVec3(string name, out Vector3 value) => GetVec3(name.GetStableHashCode(), out value);
-    public bool GetVec3(int hash, out Vector3 value)
+    public bool GetVec3(int hash, out Vector3 value) => Get(hash, out value);
+    public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
+    public ZDOID GetZDOID(int hash) => Get(hash, out ZDOID v) ? v : ZDOID.None;
+
+    private bool Get<T>(int hash, out T value)
     {
-        bool found = m_values.TryGetValue(hash, out object v) && v is Vector3;
-        value = found ? (Vector3)v : Vector3.zero;
+        bool found = m_values.TryGetValue((typeof(T), hash), out object v);
+        value = found ? (T)v : default;
         return found;
     }
-    public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
-    public ZDOID GetZDOID(int hash) => m_values.TryGetValue(hash, out object v) && v is ZDOID id ? id : ZDOID.None;
-
-    private static bool IsNumber(object value) => value is int || value is long || value is float;
 }
 
 public class ZDOMan
