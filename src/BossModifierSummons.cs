@@ -309,10 +309,14 @@ namespace Runecarved
             if (gone)
             {
                 // The interval counts from the confirmation rather than from the original start.
+                // Waiting ends only once no other slot is still occupied.
                 if (zdo.GetBool(rule.WaitingKey))
                 {
                     zdo.Set(rule.TimeKey, ZNet.instance.GetTime().Ticks);
-                    zdo.Set(rule.WaitingKey, false);
+                    var othersActive = false;
+                    for (var other = 0; other < rule.Limit; other++)
+                        othersActive |= other != slot && zdo.GetZDOID(rule.IdKey + other) != ZDOID.None;
+                    zdo.Set(rule.WaitingKey, othersActive);
                 }
                 zdo.Set(rule.IdKey + slot, ZDOID.None);
                 return;

@@ -514,11 +514,14 @@ internal sealed class EnemyModifierSummoner : MonoBehaviour
         if (gone)
         {
             // The summon interval counts from the confirmation rather than from the original
-            // start.
+            // start. Waiting ends only once no other slot is still occupied.
             if (zdo.GetBool(WaitingKey) && ZNet.instance != null)
             {
                 zdo.Set(TimeKey, ZNet.instance.GetTime().Ticks);
-                zdo.Set(WaitingKey, false);
+                bool othersActive = false;
+                for (int other = 0; other < MaxSummons; other++)
+                    othersActive |= other != slot && zdo.GetZDOID(IdKey + other) != ZDOID.None;
+                zdo.Set(WaitingKey, othersActive);
             }
             zdo.Set(IdKey + slot, ZDOID.None);
         }

@@ -61,7 +61,7 @@ public class BossModifierTests
     }
 
     [Fact]
-    public void GuardedBossRaisesThreeHelpersInCombatAndRefillsAConfirmedSlotAfterItsInterval()
+    public void GuardedBossRaisesThreeHelpersInCombatAndRefillsThemAnIntervalAfterAllAreConfirmedGone()
     {
         Player player = TestWorld.NewPlayer();
         Humanoid boss = SpawnBoss(player, "guarded fire_ward", new Vector3(0f, 1f, 6f));
@@ -86,8 +86,12 @@ public class BossModifierTests
         Wait(40f);
         Assert.Equal(3, Of("Greyling").Length);
         Hit(helpers[0], player, 1000f);
-        Wait(29.9f);
+        Wait(35.1f);
         Assert.Equal(2, Of("Greyling").Length);
+        Hit(helpers[1], player, 1000f);
+        Hit(helpers[2], player, 1000f);
+        Wait(29.9f);
+        Assert.Empty(Of("Greyling"));
         Assert.Equal(0, Indicators());
         Wait(5.2f);
         Assert.Equal(3, Of("Greyling").Length);

@@ -357,7 +357,7 @@ public class EnemyAbilityTests
     }
 
     // J18: summoner raises indicators, then zero-star copies up to its configured count that drop no
-    // loot; a slot is refilled only after the server confirms its summon gone.
+    // loot; a new cycle starts only after the server confirms every summon gone.
     [Fact]
     public void SummonerRaisesLootlessCopiesAndRefillsOnlyConfirmedSlots()
     {
@@ -387,11 +387,8 @@ public class EnemyAbilityTests
             Engine.Step();
             Assert.DoesNotContain(Engine.FindAll<ItemDrop>(), d => Vector3.Distance(d.transform.position, grave) < 2f);
 
-            start = Time.time;
-            StepUntil(() => Summons().Count == 1);
-            Assert.InRange(Time.time - start, 17f, 20.1f);
-            Engine.Frames(1000);
-            Assert.Single(Summons());
+            Engine.Frames(1100);
+            Assert.Empty(Summons());
 
             ZDOMan.instance.DestroyZDO(unloadedZdo);
             start = Time.time;
