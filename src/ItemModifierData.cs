@@ -183,9 +183,9 @@ namespace Runecarved
                 data.RarityId = rarityValue;
             }
 
-            data.HelTouched = item.m_customData.ContainsKey(HelKey);
+            data.HelTouched |= item.m_customData.ContainsKey(HelKey);
 
-            var rolls = new List<ModifierRoll>();
+            var rolls = new List<ModifierRoll>(hasFlattened ? Array.Empty<ModifierRoll>() : data.Modifiers ?? Array.Empty<ModifierRoll>());
             var unknownKeys = new List<string>();
 
             foreach (KeyValuePair<string, string> pair in item.m_customData)
@@ -217,7 +217,7 @@ namespace Runecarved
             // foreach.
             foreach (string key in unknownKeys) item.m_customData.Remove(key);
 
-            // Modifiers are always rebuilt from the flat keys.
+            // Modifiers are rebuilt from the flat keys; an item in the JSON form alone keeps its JSON rolls.
             data.Modifiers = rolls.ToArray();
             return true;
         }

@@ -84,6 +84,26 @@ public class ItemCommandTests
         Assert.Equal("Equipped item does not have modifier 'base_damage'.", Say("remove_modifier base_damage weapon"));
     }
 
+    // An item saved only in the older single-key JSON form keeps its rolls and Hel mark when it is
+    // read and when a command saves it again.
+    [Fact]
+    public void ItemInTheJsonFormKeepsItsRollsAndHelMarkThroughTheNextSave()
+    {
+        Player player = TestWorld.NewPlayer();
+        ItemDrop.ItemData helmet = player.m_helmetItem;
+        helmet.m_customData = new Dictionary<string, string>
+        {
+            ["com.drasario.myfirstmod.variant"] = "{\"RarityId\":\"rare\",\"Modifiers\":[{\"Id\":\"armour_flat\",\"Value\":3}],\"HelTouched\":true}"
+        };
+        Assert.Equal((3f, true), (Roll(helmet, "armour_flat"), Data(helmet).HelTouched));
+
+        TestWorld.Run("modifier health_regen helmet");
+
+        Assert.Equal(new[] { "armour_flat", "health_regen" }, Data(helmet).Modifiers.Select(m => m.Id));
+        Assert.Equal((3f, true), (Roll(helmet, "armour_flat"), Data(helmet).HelTouched));
+        Assert.DoesNotContain("com.drasario.myfirstmod.variant", helmet.m_customData.Keys);
+    }
+
     [Fact]
     public void DumpItemDataListsEveryItemWithBaseAndCalculatedDamageAndStoredData()
     {
