@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Runecarved
 {
-    internal sealed partial class BossModifierSummons : MonoBehaviour
+    internal sealed class BossModifierSummons : MonoBehaviour
     {
         /// <summary>
         /// Guarded keeps up to 3 helpers per boss with an interval value of 30. Boss prefab names

@@ -71,7 +71,7 @@ namespace Runecarved
             if (existing == null)
             {
                 // Cloned from the name label, so the font and material match the rest of the HUD.
-                var sourceName = (TextMeshProUGUI)gui.Find("Name").GetComponent<TextMeshProUGUI>();
+                var sourceName = gui.Find("Name").GetComponent<TextMeshProUGUI>();
                 var label = UnityEngine.Object.Instantiate(sourceName, health, false);
                 label.name = name;
                 label.alignment = boss ? TextAlignmentOptions.Capline : TextAlignmentOptions.CaplineLeft;
@@ -80,7 +80,7 @@ namespace Runecarved
                 label.enableVertexGradient = false;
                 label.color = new Color(0.35f, 0.85f, 1f, 1f);
                 label.raycastTarget = false;
-                var rect = (RectTransform)label.rectTransform;
+                var rect = label.rectTransform;
                 rect.anchorMin = new Vector2(0f, 0f);
                 rect.anchorMax = new Vector2(1f, 0f);
                 rect.pivot = new Vector2(boss ? 0.5f : 0f, 1f);
@@ -94,7 +94,7 @@ namespace Runecarved
             }
 
             existing.gameObject.SetActive(true);
-            var text = (TextMeshProUGUI)existing.GetComponent<TextMeshProUGUI>();
+            var text = existing.GetComponent<TextMeshProUGUI>();
             text.text = Localization.instance.Localize(token);
         }
 

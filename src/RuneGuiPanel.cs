@@ -284,9 +284,8 @@ namespace Runecarved
             int index = 0;
             foreach (ItemDrop.ItemData item in items)
             {
-                ItemDrop.ItemData captured = item;
                 AddRow(itemContent, index++, DescribeItem(item), item == selectedItem,
-                    () => SelectItem(captured));
+                    () => SelectItem(item));
             }
 
             index = 0;

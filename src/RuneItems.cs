@@ -289,8 +289,7 @@ namespace Runecarved
             // Prefab name minus "ValreRio_Rune": Asgard.png, Midgard.png...
             string colour = prefabName.Substring("ValreRio_Rune".Length);
             // For example, ValreRio_RuneHel maps to "Icons.Hel.png".
-            string resource = "Icons." + colour + ".png";
-            return LoadIconResource(resource);
+            return LoadIconResource("Icons." + colour + ".png");
         }
 
         internal static Sprite LoadIconResource(string resource)

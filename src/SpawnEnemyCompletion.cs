@@ -52,7 +52,7 @@ internal static class SpawnEnemyCompletion
             }
         }
 
-        else if (completedTokens is 2 or 3 && completedTokens <= 3)
+        else if (completedTokens is 2 or 3)
         {
             // The enemy name is checked only against real prefabs. A partial or unknown name gives
             // null.
