@@ -249,11 +249,11 @@ internal sealed class BossModifierBinding : MonoBehaviour, IDestructible, IHitPr
             target = instance != null ? instance.GetComponent<Player>() : null;
         }
 
-        if (target == null || target.IsDead() || elapsed < 0 || elapsed >= TimeSpan.TicksPerSecond * 10)
+        if (target == null || target.IsDead() || elapsed < 0 || elapsed >= TimeSpan.TicksPerSecond * (WarningSeconds + DurationSeconds))
         {
             // Only the owner destroys, and only on timeout or a dead target; an unresolved target
             // just waits for the timeout.
-            if (view.IsOwner() && (elapsed < 0 || elapsed >= TimeSpan.TicksPerSecond * 10
+            if (view.IsOwner() && (elapsed < 0 || elapsed >= TimeSpan.TicksPerSecond * (WarningSeconds + DurationSeconds)
                 || (target != null && target.IsDead())))
             {
                 ZNetScene.instance.Destroy(gameObject);
@@ -270,7 +270,7 @@ internal sealed class BossModifierBinding : MonoBehaviour, IDestructible, IHitPr
             zdo.SetPosition(transform.position);
         }
 
-        bool active = elapsed >= TimeSpan.TicksPerSecond * 5;
+        bool active = elapsed >= TimeSpan.TicksPerSecond * WarningSeconds;
         foreach (BoxCollider hitbox in hitboxes)
         {
             hitbox.enabled = active;
@@ -302,7 +302,7 @@ internal sealed class BossModifierBinding : MonoBehaviour, IDestructible, IHitPr
             StatusEffect status = effects.GetStatusEffect(StatusName.GetStableHashCode());
             // Seconds since the vines activated, e.g. applied at 5.4 s gives 0.4. It is written
             // into the effect's m_time.
-            float remaining = (elapsed - TimeSpan.TicksPerSecond * 5) / (float)TimeSpan.TicksPerSecond;
+            float remaining = (elapsed - TimeSpan.TicksPerSecond * WarningSeconds) / (float)TimeSpan.TicksPerSecond;
             if (status == null)
             {
                 status = effects.AddStatusEffect(statusPrototype);
@@ -504,7 +504,7 @@ internal sealed class BossModifierBinding : MonoBehaviour, IDestructible, IHitPr
         ZDO zdo = view.GetZDO();
         long elapsed = ZNet.instance.GetTime().Ticks - zdo.GetLong(StartKey);
         // Damage counts only while bound (5 to 10 seconds).
-        if (elapsed < TimeSpan.TicksPerSecond * 5 || elapsed >= TimeSpan.TicksPerSecond * 10)
+        if (elapsed < TimeSpan.TicksPerSecond * WarningSeconds || elapsed >= TimeSpan.TicksPerSecond * (WarningSeconds + DurationSeconds))
             return;
 
         float damage = hit.GetTotalDamage();

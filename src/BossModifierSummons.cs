@@ -175,10 +175,9 @@ namespace Runecarved
                 return;
             }
             var now = ZNet.instance.GetTime().Ticks;
-            // 300 × 100000 ticks of 100 ns is 3 seconds. An older reservation gets a fresh
-            // indicator and timestamp instead of a spawn, and the slot is released if the
-            // indicator cannot be made.
-            if (now - zdo.GetLong(rule.PendingKey + slot) > 300L * 100000L)
+            // 30000000 ticks is 3 s. An older reservation gets a fresh indicator and timestamp
+            // instead of a spawn, and the slot is released if the indicator cannot be made.
+            if (now - zdo.GetLong(rule.PendingKey + slot) > 30000000L)
             {
                 if (!EnemySummonIndicator.IsAvailable || !EnemySummonIndicator.Create(position, now))
                 {

@@ -84,7 +84,7 @@ namespace Runecarved
             var attacker = __instance.GetAttacker();
             if (attacker == null || !attacker.IsBoss()) return;
             foreach (var modifier in EnemyModifiers.GetModifiers(attacker))
-                if (modifier.Id == "sundering") { context.ApplySundering = true; break; }
+                if (modifier.Id == EnemyModifierCatalog.SunderingId) { context.ApplySundering = true; break; }
         }
     }
 

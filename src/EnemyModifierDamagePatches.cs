@@ -48,7 +48,7 @@ namespace Runecarved
             IReadOnlyList<EnemyModifierDefinition> modifiers = EnemyModifiers.GetModifiers(__instance);
             foreach (var modifier in modifiers) __result *= modifier.MovementMultiplier;
             // Frenzy stacks on the modifier multipliers. 1.25 × 1.25 gives 1.5625.
-            if (EnemyModifiers.IsFrenzied(__instance, modifiers)) __result *= 1.25f;
+            if (EnemyModifiers.IsFrenzied(__instance, modifiers)) __result *= EnemyModifiers.FrenzyMultiplier;
         }
     }
 }

@@ -98,9 +98,6 @@ internal sealed class EnemyModifierSummoner : MonoBehaviour
     private const string SlotServerKey = "runecarved_summon_slot_server_";
     private const string QueryRpc = "Runecarved_SummonSlotQuery";
     private const string ResultRpc = "Runecarved_SummonSlotResult";
-    /// <summary>
-    /// Keep in step with the AcceptableValueRange and the "0 and 20" message in Bind.
-    /// </summary>
     private const int MaxSummons = 20;
     private static readonly Dictionary<string, int> DefaultCounts = new(StringComparer.Ordinal)
     {
@@ -146,7 +143,7 @@ internal sealed class EnemyModifierSummoner : MonoBehaviour
 
             if (defaultCount is < 0 or > MaxSummons)
                 throw new InvalidOperationException(
-                    $"Default summon count for '{prefab}' must be between 0 and 20.");
+                    $"Default summon count for '{prefab}' must be between 0 and {MaxSummons}.");
 
             Counts.Add(prefab, config.Bind(
                 "Enemy Modifiers - Summoner",
@@ -154,7 +151,7 @@ internal sealed class EnemyModifierSummoner : MonoBehaviour
                 defaultCount,
                 new ConfigDescription(
                     "Maximum number of zero-star summoned copies.",
-                    new AcceptableValueRange<int>(0, 20))));
+                    new AcceptableValueRange<int>(0, MaxSummons))));
         }
     }
 

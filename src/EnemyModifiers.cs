@@ -362,7 +362,7 @@ namespace Runecarved
             foreach (string id in data.Substring(DataVersion.Length).Split(','))
             {
                 // "sunder" is read as "sundering", so if both appear they count as a duplicate.
-                string canonicalId = id == "sunder" ? "sundering" : id;
+                string canonicalId = id == EnemyModifierCatalog.LegacySunderId ? EnemyModifierCatalog.SunderingId : id;
                 // A blank id makes the whole string invalid, which includes "1:" with no ids.
                 if (string.IsNullOrWhiteSpace(canonicalId) || !ids.Add(canonicalId))
                 {

@@ -103,7 +103,7 @@ internal static class ItemRarityVisuals
             }
         }
         // With nothing rare equipped, rarity is null and the existing light is turned off.
-        SetGlow(humanoid.transform, rarity?.GlowColor, new Vector3(0f, 1f, 0f), 4f, EquippedGlowIntensity);
+        SetGlow(humanoid.transform, rarity?.GlowColor, new Vector3(0f, 1f, 0f), EquippedGlowRange, EquippedGlowIntensity);
     }
 
     public static void ApplyInventoryIconRarity(InventoryGrid grid, Inventory inventory, System.Collections.Generic.List<InventoryElement> elements)

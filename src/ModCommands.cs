@@ -293,7 +293,7 @@ namespace Runecarved
                 {
                     Console.instance.Print(string.Format(
                         "A spawned creature can have at most {0} specified modifiers.",
-                        2));
+                        EnemyModifiers.MaxCommandModifiers));
                     return;
                 }
 

@@ -66,7 +66,7 @@ namespace Runecarved
                 return false;
             }
 
-            string runePrefabName = "ValreRio_Rune" + tier;
+            string runePrefabName = RuneGui.RunePrefabPrefix + tier;
             GameObject? runePrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(runePrefabName) : null;
             var itemDrop = runePrefab != null ? runePrefab.GetComponent<ItemDrop>() : null;
             if (itemDrop == null)

@@ -188,7 +188,7 @@ namespace Runecarved
                     continue;
                 }
 
-                var prefab = ObjectDB.instance.GetItemPrefab("ValreRio_Rune" + RuneOrder[i]);
+                var prefab = ObjectDB.instance.GetItemPrefab(RuneGui.RunePrefabPrefix + RuneOrder[i]);
                 if (prefab != null)
                 {
                     drops.Add(new KeyValuePair<GameObject, int>(prefab, 1));
@@ -214,7 +214,7 @@ namespace Runecarved
                 return;
             }
 
-            var prefab = ObjectDB.instance.GetItemPrefab("ValreRio_Rune" + runeName);
+            var prefab = ObjectDB.instance.GetItemPrefab(RuneGui.RunePrefabPrefix + runeName);
             if (prefab != null)
             {
                 // A single entry with the stack size equal to the player count.

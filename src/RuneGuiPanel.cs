@@ -456,7 +456,7 @@ namespace Runecarved
         {
             // A key whose first segment is Asgard resolves ValreRio_RuneAsgard. An unknown prefab
             // yields an empty description.
-            string prefabName = "ValreRio_Rune" + key.Split('|')[0];
+            string prefabName = RuneGui.RunePrefabPrefix + key.Split('|')[0];
             GameObject prefab = PrefabManager.Instance.GetPrefab(prefabName);
             ItemDrop itemDrop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             return itemDrop != null
@@ -549,10 +549,9 @@ namespace Runecarved
 
             // Time.deltaTime is scaled time, so the bar stops while Time.timeScale is 0.
             applyElapsed += Time.deltaTime;
-            // The bar takes 3 seconds and is half full at 1.5 s. This divisor and the threshold
-            // below must match.
-            SetProgress(applyElapsed / 3f);
-            if (applyElapsed >= 3f)
+            // The bar takes 3 seconds and is half full at 1.5 s.
+            SetProgress(applyElapsed / RuneGui.ApplyDurationSeconds);
+            if (applyElapsed >= RuneGui.ApplyDurationSeconds)
             {
                 FinishApply();
             }

@@ -287,7 +287,7 @@ namespace Runecarved
         private static Sprite LoadIcon(string prefabName)
         {
             // Prefab name minus "ValreRio_Rune": Asgard.png, Midgard.png...
-            string colour = prefabName.Substring("ValreRio_Rune".Length);
+            string colour = prefabName.Substring(RuneGui.RunePrefabPrefix.Length);
             // For example, ValreRio_RuneHel maps to "Icons.Hel.png".
             return LoadIconResource("Icons." + colour + ".png");
         }

@@ -14,7 +14,7 @@ internal static class RuneTrader
 {
     private sealed class RuneOffer(string rune, int price, string chest = null)
     {
-        public string PrefabName { get; } = "ValreRio_Rune" + rune;
+        public string PrefabName { get; } = RuneGui.RunePrefabPrefix + rune;
         public int Price { get; } = price;
         public string Chest { get; } = chest;
     }
