@@ -73,26 +73,26 @@ internal sealed class BossModifierBinding : MonoBehaviour, IDestructible, IHitPr
 
         Object.DestroyImmediate(prefab.GetComponent<MeshRenderer>());
         Object.DestroyImmediate(prefab.GetComponent<MeshFilter>());
-        BoxCollider zone = prefab.GetComponent<BoxCollider>();
-        if (zone == null)
+        BoxCollider frontBox = prefab.GetComponent<BoxCollider>();
+        if (frontBox == null)
         {
-            zone = prefab.AddComponent<BoxCollider>();
+            frontBox = prefab.AddComponent<BoxCollider>();
         }
-        zone.center = new Vector3(0f, 1f, 0f);
-        zone.size = new Vector3(1.2f, 2f, 0.3f);
-        zone.enabled = false;
+        frontBox.center = new Vector3(0f, 1f, 0f);
+        frontBox.size = new Vector3(1.2f, 2f, 0.3f);
+        frontBox.enabled = false;
 
-        BoxCollider attack = prefab.AddComponent<BoxCollider>();
-        attack.center = new Vector3(0f, 1f, -1.8f);
-        attack.size = zone.size;
-        attack.enabled = false;
+        BoxCollider backBox = prefab.AddComponent<BoxCollider>();
+        backBox.center = new Vector3(0f, 1f, -1.8f);
+        backBox.size = frontBox.size;
+        backBox.enabled = false;
 
         foreach (float side in new float[] { -0.75f, 0.75f })
         {
-            BoxCollider shield = prefab.AddComponent<BoxCollider>();
-            shield.center = new Vector3(side, 1f, -0.9f);
-            shield.size = new Vector3(0.3f, 2f, 1.5f);
-            shield.enabled = false;
+            BoxCollider sideBox = prefab.AddComponent<BoxCollider>();
+            sideBox.center = new Vector3(side, 1f, -0.9f);
+            sideBox.size = new Vector3(0.3f, 2f, 1.5f);
+            sideBox.enabled = false;
         }
         prefab.layer = LayerMask.NameToLayer("hitbox");
         prefab.GetComponent<ZNetView>().m_persistent = false;
@@ -302,19 +302,19 @@ internal sealed class BossModifierBinding : MonoBehaviour, IDestructible, IHitPr
             StatusEffect status = effects.GetStatusEffect(StatusName.GetStableHashCode());
             // Seconds since the vines activated, e.g. applied at 5.4 s gives 0.4. It is written
             // into the effect's m_time.
-            float remaining = (elapsed - TimeSpan.TicksPerSecond * WarningSeconds) / (float)TimeSpan.TicksPerSecond;
+            float boundSeconds = (elapsed - TimeSpan.TicksPerSecond * WarningSeconds) / (float)TimeSpan.TicksPerSecond;
             if (status == null)
             {
                 status = effects.AddStatusEffect(statusPrototype);
                 if (status != null)
                 {
-                    StatusTime.Invoke(status) = remaining;
+                    StatusTime.Invoke(status) = boundSeconds;
                 }
             }
             else
             {
                 // With an effect already present, the smaller of the two m_time values is kept.
-                StatusTime.Invoke(status) = Mathf.Min(StatusTime.Invoke(status), remaining);
+                StatusTime.Invoke(status) = Mathf.Min(StatusTime.Invoke(status), boundSeconds);
             }
 
             if (status != null)

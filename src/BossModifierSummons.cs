@@ -380,15 +380,15 @@ namespace Runecarved
                 Flag = flag;
                 // Every key depends on id, so two rules sharing an id would overwrite each other's
                 // boss state.
-                var p = "runecarved_" + id + "_";
-                TimeKey = p + "time";
-                WaitingKey = p + "waiting_death";
-                TimingVersionKey = p + "death_timing";
-                IdKey = p + "id_";
-                ServerKey = p + "server_";
-                PendingKey = p + "pending_";
-                PositionKey = p + "position_";
-                PrefabKey = p + "prefab_";
+                var keyPrefix = "runecarved_" + id + "_";
+                TimeKey = keyPrefix + "time";
+                WaitingKey = keyPrefix + "waiting_death";
+                TimingVersionKey = keyPrefix + "death_timing";
+                IdKey = keyPrefix + "id_";
+                ServerKey = keyPrefix + "server_";
+                PendingKey = keyPrefix + "pending_";
+                PositionKey = keyPrefix + "position_";
+                PrefabKey = keyPrefix + "prefab_";
                 QueryRpc = queryRpc;
                 ResultRpc = resultRpc;
                 Limit = limit;

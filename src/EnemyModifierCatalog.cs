@@ -109,12 +109,12 @@ namespace Runecarved
         /// </summary>
         private static Dictionary<string, EnemyModifierDefinition> CreateLookup()
         {
-            Dictionary<string, EnemyModifierDefinition> definitions = new Dictionary<string, EnemyModifierDefinition>(StringComparer.Ordinal);
+            Dictionary<string, EnemyModifierDefinition> byId = new Dictionary<string, EnemyModifierDefinition>(StringComparer.Ordinal);
             foreach (EnemyModifierDefinition definition in Definitions)
             {
-                definitions.Add(definition.Id, definition);
+                byId.Add(definition.Id, definition);
             }
-            return definitions;
+            return byId;
         }
     }
 }

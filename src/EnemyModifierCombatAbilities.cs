@@ -46,8 +46,8 @@ namespace Runecarved
             // Unsubscribes first so the prefab is built only once, even if the event fires again.
             PrefabManager.OnVanillaPrefabsAvailable -= RegisterPrefabs;
             fireball = PrefabManager.Instance.GetPrefab("GoblinShaman_projectile_fireball");
-            // Clearing the field makes UpdateCaster skip casting rather than spawn something that
-            // has no Projectile.
+            // Clearing the field makes UpdateHealerAndCaster skip casting rather than spawn
+            // something that has no Projectile.
             if (fireball == null || fireball.GetComponent<Projectile>() == null)
             {
                 Jotunn.Logger.LogError("Caster fireball prefab is unavailable."); fireball = null;
@@ -107,11 +107,11 @@ namespace Runecarved
                 for (int i = 0; i < count; i++)
                 {
                     GameObject target = ZNetScene.instance.FindInstance(zdo.GetZDOID(HealTargetKey + i));
-                    Character h = target != null ? target.GetComponent<Character>() : null;
+                    Character healTarget = target != null ? target.GetComponent<Character>() : null;
                     // Dead targets are skipped without logging. Ticks for a missing target are
                     // lost, because the tick counter advances anyway.
-                    if (h != null && !h.IsDead()) h.Heal(amount, true);
-                    else if (h == null) Jotunn.Logger.LogWarning("Healer target " + zdo.GetZDOID(HealTargetKey + i) + " is unavailable; missed " + (due - applied) + " healing tick(s).");
+                    if (healTarget != null && !healTarget.IsDead()) healTarget.Heal(amount, true);
+                    else if (healTarget == null) Jotunn.Logger.LogWarning("Healer target " + zdo.GetZDOID(HealTargetKey + i) + " is unavailable; missed " + (due - applied) + " healing tick(s).");
                 }
                 // Kept on the ZDO so a new owner continues without repeating ticks.
                 zdo.Set(HealTicksKey, due);
@@ -121,7 +121,7 @@ namespace Runecarved
                 ZNetScene.instance.Destroy(gameObject);
         }
 
-        internal static void UpdateCaster(Character character)
+        internal static void UpdateHealerAndCaster(Character character)
         {
             // Only the owner acts, and only while alive. Both timers are kept on the character's
             // ZDO.

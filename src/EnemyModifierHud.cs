@@ -149,10 +149,10 @@ namespace Runecarved
                 if (levelThree == null) continue;
                 // Stars equal level - 1. Level 6 gives 5 stars: the two existing icons plus 3
                 // extras.
-                var extraStars = character.GetLevel() - 1;
+                var stars = character.GetLevel() - 1;
                 // Stars past the second are shown only for enemies with a modifier.
-                var hasModifier = extraStars > 2 && EnemyModifiers.GetModifiers(character).Count > 0;
-                EnemyModifierHudPatch.StackStars(gui.transform, hasModifier ? Mathf.Min(extraStars - 2, 6) : 0);
+                var hasModifier = stars > 2 && EnemyModifiers.GetModifiers(character).Count > 0;
+                EnemyModifierHudPatch.StackStars(gui.transform, hasModifier ? Mathf.Min(stars - 2, 6) : 0);
                 // level_3 is forced visible so the extra stars can appear.
                 if (hasModifier) levelThree.gameObject.SetActive(true);
             }

@@ -118,8 +118,8 @@ namespace Runecarved
                 // Nothing is built until ObjectDB exists; the next refresh tries again.
                 if (ObjectDB.instance == null) return;
                 var item = ObjectDB.instance.GetItemPrefab(itemName);
-                var shared = item != null ? item.GetComponent<ItemDrop>() : null;
-                var potionEffect = shared != null ? shared.m_itemData.m_shared.m_consumeStatusEffect : null;
+                var itemDrop = item != null ? item.GetComponent<ItemDrop>() : null;
+                var potionEffect = itemDrop != null ? itemDrop.m_itemData.m_shared.m_consumeStatusEffect : null;
                 GameObject source = null;
                 if (potionEffect != null)
                 {

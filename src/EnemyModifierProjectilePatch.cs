@@ -29,14 +29,14 @@ namespace Runecarved
                     // The Setup arguments are already on the stack. Pushing the Attack instance
                     // appends it as the last argument, which matches SetupProjectile's parameter
                     // list.
-                    var owner = new CodeInstruction(OpCodes.Ldarg_0);
+                    var loadAttack = new CodeInstruction(OpCodes.Ldarg_0);
                     // Labels and exception blocks move to the first inserted instruction, so
                     // branches that targeted the call still land on the replacement.
-                    owner.labels.AddRange(instruction.labels);
+                    loadAttack.labels.AddRange(instruction.labels);
                     instruction.labels.Clear();
-                    owner.blocks.AddRange(instruction.blocks);
+                    loadAttack.blocks.AddRange(instruction.blocks);
                     instruction.blocks.Clear();
-                    result.Add(owner);
+                    result.Add(loadAttack);
                     result.Add(new CodeInstruction(OpCodes.Call, replacement));
                     replaced++;
                 }
@@ -97,7 +97,7 @@ namespace Runecarved
                 // -10 degrees.
                 var spread = Quaternion.AngleAxis(SpreadAngles[index], Vector3.up);
                 var additional = UnityEngine.Object.Instantiate(projectilePrefab, original.transform.position, spread * original.transform.rotation);
-                if (additional.GetComponent<IProjectile>() is not { } parallelProjectile)
+                if (additional.GetComponent<IProjectile>() is not { } spreadProjectile)
                 {
                     // Networked copies are removed through their ZNetView, others with a plain
                     // Destroy.
@@ -108,8 +108,8 @@ namespace Runecarved
                     continue;
                 }
                 // Each extra receives its own Clone of the hit data, or null when there is none.
-                parallelProjectile.Setup(owner, spread * velocity, hitNoise, hit?.Clone(), item, ammo);
-                if (attack.m_spawnOnHitChance > 0f && attack.m_spawnOnHit != null && parallelProjectile is Projectile projectileInstance)
+                spreadProjectile.Setup(owner, spread * velocity, hitNoise, hit?.Clone(), item, ammo);
+                if (attack.m_spawnOnHitChance > 0f && attack.m_spawnOnHit != null && spreadProjectile is Projectile projectileInstance)
                 {
                     projectileInstance.m_spawnOnHit = attack.m_spawnOnHit;
                     projectileInstance.m_spawnOnHitChance = attack.m_spawnOnHitChance;

@@ -41,9 +41,9 @@ namespace Runecarved
             state.elapsed += dt;
             if (state.elapsed >= 1f)
             {
-                float ticks = Mathf.Floor(state.elapsed);
-                state.elapsed -= ticks;
-                character.Heal(character.GetMaxHealth() * ratePerSecond * ticks, false);
+                float wholeSeconds = Mathf.Floor(state.elapsed);
+                state.elapsed -= wholeSeconds;
+                character.Heal(character.GetMaxHealth() * ratePerSecond * wholeSeconds, false);
             }
         }
     }

@@ -495,7 +495,7 @@ namespace Runecarved
             EnemyModifierParticles.Ensure(__instance);
             EnemyModifierRegrowth.Update(__instance, dt);
             EnemyModifierFiretread.UpdateEmitter(__instance, dt);
-            EnemyModifierCombatAbilities.UpdateCaster(__instance);
+            EnemyModifierCombatAbilities.UpdateHealerAndCaster(__instance);
             EnemyModifierShields.Update(__instance);
             EnemyModifierSummoner.UpdateSummoner(__instance, dt);
             BossModifierSummons.UpdateSummons(__instance, dt);

@@ -547,7 +547,7 @@ namespace Runecarved
                     return;
                 }
 
-                float? displayValue = null;
+                float? storedValue = null;
                 string slotArgument = null;
                 // The value and the slot may come in either order. The first argument that parses
                 // as an invariant-culture float becomes the value, and the next one becomes the
@@ -555,12 +555,12 @@ namespace Runecarved
                 // number is taken as the slot name.
                 for (int i = 1; i < args.Length; i++)
                 {
-                    if (!displayValue.HasValue
+                    if (!storedValue.HasValue
                         && float.TryParse(args[i], NumberStyles.Float, CultureInfo.InvariantCulture, out float parsedValue))
                     {
                         // Converts tooltip units into the stored unit. No range clamp is applied,
                         // so values past the normal range pass through.
-                        displayValue = definition.FromDisplayValue(parsedValue);
+                        storedValue = definition.FromDisplayValue(parsedValue);
                     }
                     else if (slotArgument == null)
                     {
@@ -642,7 +642,7 @@ namespace Runecarved
                 modifiers[modifiers.Length - 1] = new ModifierRoll
                 {
                     Id = modifierId,
-                    Value = displayValue ?? definition.StrongestValue
+                    Value = storedValue ?? definition.StrongestValue
                 };
                 data.Modifiers = modifiers;
                 ItemModifierDataStore.Save(item, data);
@@ -691,18 +691,18 @@ namespace Runecarved
                     return;
                 }
 
-                // Despite its name, this counts the entries that are kept: nulls and entries with
-                // other ids. If it equals Length, nothing matched.
-                int removedCount = 0;
+                // Counts the entries that are kept: nulls and entries with other ids. If it equals
+                // Length, nothing matched.
+                int keptCount = 0;
                 foreach (ModifierRoll modifier in data.Modifiers)
                 {
                     if (modifier == null || modifier.Id != modifierId)
                     {
-                        removedCount++;
+                        keptCount++;
                     }
                 }
 
-                if (removedCount == data.Modifiers.Length)
+                if (keptCount == data.Modifiers.Length)
                 {
                     Console.instance.Print("Equipped item does not have modifier '" + commandName + "'.");
                     return;
@@ -710,7 +710,7 @@ namespace Runecarved
 
                 // Copies the kept entries in their original order. Every entry with the matching
                 // id is dropped, and null entries stay.
-                ModifierRoll[] modifiers = new ModifierRoll[removedCount];
+                ModifierRoll[] modifiers = new ModifierRoll[keptCount];
                 int index = 0;
                 foreach (ModifierRoll modifier in data.Modifiers)
                 {

@@ -19,7 +19,7 @@ namespace Runecarved
             string id,
             string commandName,
             string displayName,
-            float testValue,
+            float baseValue,
             ModifierDamageChannel damageChannel,
             ModifierValueType valueType,
             ModifierEffectType effectType = ModifierEffectType.None,
@@ -29,13 +29,12 @@ namespace Runecarved
             Id = id;
             CommandName = commandName;
             DisplayName = displayName;
-            // The constructor's testValue becomes BaseValue. When no roll range exists, it also
-            // anchors the fallback range.
-            BaseValue = testValue;
+            // When no roll range exists, the base value also anchors the fallback range.
+            BaseValue = baseValue;
 
             float[] range;
             // RollRanges entries are read as [weakest, strongest, step]. Without one, the range is
-            // 0.5x to 1.5x of testValue with step 0, so testValue 10 gives 5..15 and Roll always
+            // 0.5x to 1.5x of baseValue with step 0, so baseValue 10 gives 5..15 and Roll always
             // returns 15.
             if (ModifierCatalog.RollRanges.TryGetValue(id, out range))
             {
@@ -45,8 +44,8 @@ namespace Runecarved
             }
             else
             {
-                WeakestValue = testValue * 0.5f;
-                StrongestValue = testValue * 1.5f;
+                WeakestValue = baseValue * 0.5f;
+                StrongestValue = baseValue * 1.5f;
                 Step = 0f;
             }
 

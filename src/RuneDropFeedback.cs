@@ -48,9 +48,9 @@ namespace Runecarved
         }
 
         /// <summary>
-        /// Despite its name, this also plays the chime whenever it returns true.
+        /// Returns true when it plays the chime.
         /// </summary>
-        public static bool IsFreshRuneDrop(ItemDrop item)
+        public static bool PlayChimeIfFreshRuneDrop(ItemDrop item)
         {
             if (item == null || item.m_itemData == null || item.m_itemData.m_dropPrefab == null
                 || !item.m_itemData.m_dropPrefab.name.StartsWith(RunePrefabPrefix, StringComparison.Ordinal))

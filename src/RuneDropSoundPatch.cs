@@ -24,7 +24,7 @@ namespace Runecarved
                 beam.Initialize(color);
             }
             // The result is ignored; this call is made for the chime it plays on fresh rune drops.
-            RuneDropFeedback.IsFreshRuneDrop(__instance);
+            RuneDropFeedback.PlayChimeIfFreshRuneDrop(__instance);
         }
     }
 }

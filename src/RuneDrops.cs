@@ -182,8 +182,8 @@ namespace Runecarved
             {
                 // Example: Draugr_Elite with 1 star rolls Asgard at 0.4 * 3 * 3 = 3.6%. Each rune
                 // rolls on its own, so several can drop at once, and 100 or more always drops.
-                float base_chance = chances[i] * enemy.ChanceMultiplier * dropModifier;
-                if (base_chance <= 0 || Random.value * 100f >= base_chance)
+                float chance = chances[i] * enemy.ChanceMultiplier * dropModifier;
+                if (chance <= 0 || Random.value * 100f >= chance)
                 {
                     continue;
                 }

@@ -165,10 +165,10 @@ namespace Runecarved
 
             ItemRarityCatalog.TryGet(data.RarityId, out ItemRarityDefinition rarity);
             // Only these two runes still work on a Hel-touched item, and both destroy it.
-            bool hel = runeName == "Muspelheim" || runeName == "Nidavellir";
+            bool worksOnHelTouched = runeName == "Muspelheim" || runeName == "Nidavellir";
 
             // Hel is not in that pair, so Hel can affect a given item at most once.
-            if (data.HelTouched && !hel)
+            if (data.HelTouched && !worksOnHelTouched)
             {
                 message = "This item was touched by Hel and can no longer be modified by this rune.";
                 return false;
@@ -226,10 +226,10 @@ namespace Runecarved
 
         private static bool RequireRarity(ItemRarityDefinition rarity, string expectedId, out string message)
         {
-            ItemRarityCatalog.TryGet(expectedId, out ItemRarityDefinition table);
+            ItemRarityCatalog.TryGet(expectedId, out ItemRarityDefinition expectedRarity);
             if (rarity == null || rarity.Id != expectedId)
             {
-                message = "This rune only works on " + table.DisplayName + " items.";
+                message = "This rune only works on " + expectedRarity.DisplayName + " items.";
                 return false;
             }
 
@@ -661,8 +661,8 @@ namespace Runecarved
                 ModifierItemCategory.MagicWeapon, ModifierItemCategory.Shield, ModifierItemCategory.Armour
             };
 
-            // Only categories with at least one modifier are kept, so the list at 600 is never
-            // empty.
+            // Only categories with at least one modifier are kept, so the list that the pick
+            // below reads is never empty.
             var populated = new List<ModifierItemCategory>();
             foreach (ModifierItemCategory category in runeCapable)
             {

@@ -300,11 +300,11 @@ namespace Runecarved
                 }
                 // The row selects by key, not by item, so the selection survives as long as any
                 // slot with that key remains.
-                string prefab = stack.Key;
+                string runeKey = stack.Key;
                 // The label's stored modifier is read from the first slot of the stack only.
                 string label = DescribeRune(stack.Value[0], total);
-                AddRow(runeContent, index++, label, prefab == selectedRuneKey,
-                    () => SelectRune(prefab));
+                AddRow(runeContent, index++, label, runeKey == selectedRuneKey,
+                    () => SelectRune(runeKey));
             }
 
             // The content height sets the scroll range. For example, 10 items give 600 pixels,
@@ -380,11 +380,11 @@ namespace Runecarved
             RefreshLists();
         }
 
-        private void SelectRune(string prefab)
+        private void SelectRune(string runeKey)
         {
             CancelApply();
             resultMessage = null;
-            selectedRuneKey = prefab;
+            selectedRuneKey = runeKey;
             RefreshLists();
         }
 

@@ -287,16 +287,16 @@ namespace Runecarved
         private static Sprite LoadIcon(string prefabName)
         {
             // Prefab name minus "ValreRio_Rune": Asgard.png, Midgard.png...
-            string colour = prefabName.Substring(RuneGui.RunePrefabPrefix.Length);
+            string runeName = prefabName.Substring(RuneGui.RunePrefabPrefix.Length);
             // For example, ValreRio_RuneHel maps to "Icons.Hel.png".
-            return LoadIconResource("Icons." + colour + ".png");
+            return LoadIconResource("Icons." + runeName + ".png");
         }
 
         internal static Sprite LoadIconResource(string resource)
         {
-            using (Stream resource_stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource))
+            using (Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource))
             {
-                if (resource_stream == null)
+                if (resourceStream == null)
                 {
                     // A missing resource returns null without a warning; callers fall back to a
                     // placeholder.
@@ -304,7 +304,7 @@ namespace Runecarved
                 }
                 using (MemoryStream ms = new MemoryStream())
                 {
-                    resource_stream.CopyTo(ms);
+                    resourceStream.CopyTo(ms);
                     // The 2x2 size is only a start; LoadImage resizes the texture to the decoded
                     // image.
                     var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
