@@ -10,7 +10,6 @@ namespace Runecarved
     /// </summary>
     internal static class RuneDropFeedback
     {
-        private const string RunePrefabPrefix = "ValreRio_Rune";
         private const double FreshDropWindowSeconds = 5.0;
         private static bool missingWardSoundWarningLogged;
 
@@ -53,7 +52,7 @@ namespace Runecarved
         public static bool PlayChimeIfFreshRuneDrop(ItemDrop item)
         {
             if (item == null || item.m_itemData == null || item.m_itemData.m_dropPrefab == null
-                || !item.m_itemData.m_dropPrefab.name.StartsWith(RunePrefabPrefix, StringComparison.Ordinal))
+                || !item.m_itemData.m_dropPrefab.name.StartsWith(RuneGui.RunePrefabPrefix, StringComparison.Ordinal))
             { return false; }
 
             ZNetView netView = item.GetComponent<ZNetView>();
